@@ -345,9 +345,9 @@ namespace Convoys
 			{
 				if (StuckCounter > 0) StuckCounter--;
 			}
-			// After more than 10 stuck calls near the player, the vehicle reverses to a point 50
-			// units behind it. Otherwise it is moved to the nearest street.
-			if (StuckCounter > 10 && veh.IsInRangeOf(Game.Player.Character.Position, 100))
+			// After more than 10 stuck calls, the vehicle reverses to a point 50 units behind it
+			// when within 150 of the player. Otherwise it is moved to the nearest street.
+			if (StuckCounter > 10)
 			{
 				if (veh.IsInRangeOf(Game.Player.Character.Position, 150))
 				{
