@@ -110,9 +110,8 @@ namespace Convoys
 					if (VehicleModelElement.HasAttribute("Livery")) Livery = int.Parse(VehicleModelElement.GetAttribute("Livery"));
 					if (VehicleModelElement.HasAttribute("BlipID")) EscortBlipID = int.Parse(VehicleModelElement.GetAttribute("BlipID"));
 					if (VehicleModelElement.HasAttribute("TextIconID")) EscortIconText = VehicleModelElement.GetAttribute("TextIconID");
-					// VehicleNode now points at the Model child, so the Mod children and
-					// BulletProofTires below are looked up under Model.
-					VehicleNode = VehicleModelElement;
+					// VehicleNode stays on the Vehicle element, where the Mod children and
+					// BulletProofTires are read below.
 				}
 			}
 			if (n.HasAttribute("DriveBy")) bool.TryParse(n.GetAttribute("DriveBy"), out DriveBy);
