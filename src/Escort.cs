@@ -741,7 +741,7 @@ namespace Convoys
 
 					foreach (Ped p in Team)
 					{
-						Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, 1, true);
+						Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 1, true);
 						if (p.IsOnFoot == false)
 						{
 
