@@ -400,7 +400,7 @@ namespace Convoys
 
 				if (p.CurrentBlip != null && p.CurrentBlip.Exists())
 				{
-					if (Main.HardcoreMode && p.CurrentBlip.Alpha != 0)
+					if (Main.HardcoreMode)
 					{
 						p.CurrentBlip.Alpha = 0;
 					}
