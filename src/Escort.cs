@@ -147,9 +147,12 @@ namespace Convoys
 				{
 					if (((Model)tempnode.InnerText).IsPed) PossiblePeds.Add(tempnode);
 				}
-				VehicleModelElement = PossiblePeds[Main.RandomInt(0, PossiblePeds.Count - 1)];
+				if (PossiblePeds.Count > 0)
+				{
+					VehicleModelElement = PossiblePeds[Main.RandomInt(0, PossiblePeds.Count - 1)];
 
-				if (VehicleModelElement.HasAttribute("Number")) int.TryParse(VehicleModelElement.GetAttribute("Number"), out AmountofPedSeats);
+					if (VehicleModelElement.HasAttribute("Number")) int.TryParse(VehicleModelElement.GetAttribute("Number"), out AmountofPedSeats);
+				}
 			}
 			if (!PedModel.IsValid)
 			{

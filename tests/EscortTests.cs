@@ -97,6 +97,8 @@ public class EscortTests
 		e = Spawn(Esc("Side='back'", "<Vehicle><Model>nosuchcar</Model></Vehicle>"), "", "<ModUsed>Police Pack</ModUsed>").Escorts[0];
 		Assert.Equal("dubsta", e.veh.Model.Name);
 		Assert.Contains("Police Pack", Main.Texts.Single());
+		e = Spawn(Esc("Side='back'").Replace("s_m_y_swat_01", "nosuchped")).Escorts[0];
+		Assert.Equal("player_zero", e.Team.Single().Model.Name);
 	}
 
 	[Fact]
