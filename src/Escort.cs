@@ -212,7 +212,7 @@ namespace Convoys
 				Main.SetDecorBool("CSIgnore", p, true);
 				// Crews securing an area stay on foot. Otherwise the first ped drives and the rest
 				// take any seat.
-				if (State == EscortState.SecuringArea) Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, p);
+				if (State == EscortState.SecuringArea) Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, p, "WORLD_HUMAN_GUARD_STAND", 0, true);
 				else if (i == 0) p.SetIntoVehicle(veh, VehicleSeat.Driver); else p.SetIntoVehicle(veh, VehicleSeat.Any);
 				p.AddBlip();
 

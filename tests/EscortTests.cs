@@ -85,6 +85,7 @@ public class EscortTests
 		Assert.Equal(new Vector3(5, 6, 0), c.Escorts[0].veh.Position);
 		Assert.StartsWith("DriveTo", c.Escorts[0].veh.Driver.TaskLog.Single());
 		Assert.All(c.Escorts[1].Team, p => Assert.True(p.IsOnFoot && p.TaskLog.Contains("TASK_START_SCENARIO_IN_PLACE")));
+		Assert.All(Function.Log.Where(l => l.Hash == Hash.TASK_START_SCENARIO_IN_PLACE), l => Assert.IsType<string>(l.Args[1]));
 		Assert.Equal(100, c.Escorts[2].veh.Position.Z);
 	}
 
