@@ -487,7 +487,7 @@ namespace Convoys
 					veh.Driver.DrivingSpeed = 0;
 				}
 
-				if (Function.Call<float>(Hash.GET_ENTITY_SPEED_VECTOR, veh) < -10) veh.Driver.DrivingSpeed = 6;
+				if (Function.Call<Vector3>(Hash.GET_ENTITY_SPEED_VECTOR, veh, true).Y < -10) veh.Driver.DrivingSpeed = 6;
 			}
 			switch (State)
 			{

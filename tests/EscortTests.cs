@@ -196,6 +196,10 @@ public class EscortTests
 		lead.veh.Position += new Vector3(0, 30, 0);
 		lead.ProcessBehavior();
 		Assert.Equal(0, lead.veh.Driver.DrivingSpeed);
+		lead.veh.Heading = 90;
+		lead.veh.Speed = 15;
+		lead.ProcessBehavior();
+		Assert.Equal(0, lead.veh.Driver.DrivingSpeed);
 		lead.veh.Speed = -11;
 		lead.ProcessBehavior();
 		Assert.Equal(6, lead.veh.Driver.DrivingSpeed);
