@@ -462,7 +462,7 @@ namespace Convoys
 					}
 				}
 			}
-			else
+			else if (Main.CanWeUse(veh.Driver))
 			{
 				// The lead escort runs at TargetSpeed where the road flags contain 64, and at half
 				// speed elsewhere (25 gives 12.5). Beyond 80 units it stops and waits for the
@@ -620,7 +620,7 @@ namespace Convoys
 						}
 						if (veh.Model.IsHelicopter)
 						{
-							if (!veh.IsInRangeOf(Game.Player.Character.Position, 500) && veh.Driver.IsInCombat && veh.EngineHealth > 200 && veh.Driver.TaskSequenceProgress == -1)
+							if (!veh.IsInRangeOf(Game.Player.Character.Position, 500) && Main.CanWeUse(veh.Driver) && veh.Driver.IsInCombat && veh.EngineHealth > 200 && veh.Driver.TaskSequenceProgress == -1)
 							{
 								TaskSequence sequence = new TaskSequence();
 								Function.Call(Hash.TASK_VEHICLE_HELI_PROTECT, 0, veh, ConvoyEscorted.CargoEntity, 200.0f, 32, 50.0f, 35, 1);

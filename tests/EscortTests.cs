@@ -203,6 +203,10 @@ public class EscortTests
 		lead.veh.Speed = -11;
 		lead.ProcessBehavior();
 		Assert.Equal(6, lead.veh.Driver.DrivingSpeed);
+		lead.veh.Speed = 0;
+		OnFoot(lead.Team[0]);
+		lead.ProcessBehavior();
+		Assert.Contains("EnterVehicle dubsta Driver", lead.Team[0].TaskLog);
 	}
 
 	[Fact]
@@ -286,6 +290,8 @@ public class EscortTests
 		heli.veh.Driver.IsInCombat = true;
 		heli.ProcessBehavior();
 		Assert.Contains(Function.Log, l => l.Hash == Hash.TASK_VEHICLE_HELI_PROTECT && l.Args[2] is Vehicle v && v.Model == "stockade");
+		OnFoot(heli.veh.Driver);
+		heli.ProcessBehavior();
 
 		Escort e = Spawn(Esc("Side='back' State='Combat'")).Escorts[0];
 		e.veh.Position += new Vector3(0, 0, 3);
