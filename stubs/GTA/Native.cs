@@ -49,11 +49,11 @@ namespace GTA.Native
 					return (T)(object)((Entity)args[0]).UprightValue;
 				case Hash.GET_ENTITY_SPEED_VECTOR:
 					// The world velocity, or with relative set, its parts along the entity's right and forward
-					// vectors (Y negative when it reverses). Read as a float, the answer gives its X.
+					// vectors (Y negative when it reverses).
 					Entity e = (Entity)args[0];
 					Vector3 v = e.Velocity, r = e.RightVector, f = e.ForwardVector;
-					if (args.Length > 1 && (bool)args[1]) v = new Vector3(v.X * r.X + v.Y * r.Y, v.X * f.X + v.Y * f.Y, v.Z);
-					return typeof(T) == typeof(float) ? (T)(object)v.X : (T)(object)v;
+					if ((bool)args[1]) v = new Vector3(v.X * r.X + v.Y * r.Y, v.X * f.X + v.Y * f.Y, v.Z);
+					return (T)(object)v;
 				case Hash.GET_DISTANCE_BETWEEN_COORDS:
 					return (T)(object)new Vector3(F(0), F(1), F(2)).DistanceTo(new Vector3(F(3), F(4), F(5)));
 				case Hash.GET_VEHICLE_NODE_PROPERTIES:
