@@ -353,9 +353,9 @@ namespace Convoys
 			{
 				if (veh.IsInRangeOf(Game.Player.Character.Position, 150))
 				{
-					Vector3 TempVec = veh.Position - (veh.ForwardVector * 50.0f);
+					Vector3 ReversePos = veh.Position - (veh.ForwardVector * 50.0f);
 					TaskSequence Driving = new TaskSequence();
-					Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE, 0, veh, TempVec.X, TempVec.Y, TempVec.Z, 8.0f, 1024 | 16777216, 30.0f);
+					Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE, 0, veh, ReversePos.X, ReversePos.Y, ReversePos.Z, 8.0f, 1024 | 16777216, 30.0f);
 					Driving.Close();
 					veh.Driver.Task.PerformSequence(Driving);
 					Driving.Dispose();
@@ -601,10 +601,10 @@ namespace Convoys
 							Vector3 TargetPos = Game.Player.Character.Position;
 							if (veh.IsInRangeOf(Game.Player.Character.Position, 250))
 							{
-								float DrivingMemory = Function.Call<float>(Hash.GET_DISTANCE_BETWEEN_COORDS, OwnPos.X, OwnPos.Y, OwnPos.Z, TargetPos.X, TargetPos.Y, TargetPos.Z);
+								float DistanceToTarget = Function.Call<float>(Hash.GET_DISTANCE_BETWEEN_COORDS, OwnPos.X, OwnPos.Y, OwnPos.Z, TargetPos.X, TargetPos.Y, TargetPos.Z);
 
 
-								if (veh.Position.DistanceTo(TargetPos) < DrivingMemory / 2f)
+								if (veh.Position.DistanceTo(TargetPos) < DistanceToTarget / 2f)
 								{
 									veh.Driver.DrivingStyle = (DrivingStyle)4194844;
 								}
@@ -764,11 +764,11 @@ namespace Convoys
 						{
 							// Idle guards are made to face the player indefinitely (-1).
 							Vector3 playerpos = p.Position;
-							TaskSequence TaskSconvoy = new TaskSequence();
+							TaskSequence sequence = new TaskSequence();
 							Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, 0, Game.Player.Character, -1);
-							TaskSconvoy.Close();
-							p.Task.PerformSequence(TaskSconvoy);
-							TaskSconvoy.Dispose();
+							sequence.Close();
+							p.Task.PerformSequence(sequence);
+							sequence.Dispose();
 							p.BlockPermanentEvents = false;
 						}
 					}
