@@ -332,10 +332,9 @@ namespace Convoys
 			bool IsStuck = false;
 			if (Main.CanWeUse(veh.Driver))
 			{
-				Vector3 tempvelocity = veh.Velocity;
 				// The vehicle counts as stuck when it is slower than 10, has collided, its driver
 				// is running a sequence, and it is not waiting at a light.
-				IsStuck = tempvelocity.Length() < 10.0f && veh.HasCollidedWithAnything && veh.Driver.TaskSequenceProgress != -1 && !veh.IsStoppedAtTrafficLights;
+				IsStuck = veh.Velocity.Length() < 10.0f && veh.HasCollidedWithAnything && veh.Driver.TaskSequenceProgress != -1 && !veh.IsStoppedAtTrafficLights;
 			}
 			if (IsStuck)
 			{
@@ -544,7 +543,6 @@ namespace Convoys
 									Vector3 StreetDestinationPos = World.GetNextPositionOnStreet(ConvoyEscorted.Destination[0]);
 									if (Main.CanWeUse(ConvoyEscorted.Driver))
 									{
-										float distancePedToDest = StreetDestinationPos.DistanceTo(veh.Position);
 										Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE, 0, veh, StreetDestinationPos.X, StreetDestinationPos.Y, StreetDestinationPos.Z, 8.0f, ConvoyEscorted.DSNormal, 20.0f);
 									}
 
@@ -763,7 +761,6 @@ namespace Convoys
 						else if (p.TaskSequenceProgress == -1)
 						{
 							// Idle guards are made to face the player indefinitely (-1).
-							Vector3 playerpos = p.Position;
 							TaskSequence sequence = new TaskSequence();
 							Function.Call(Hash.TASK_TURN_PED_TO_FACE_ENTITY, 0, Game.Player.Character, -1);
 							sequence.Close();
