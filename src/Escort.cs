@@ -68,7 +68,7 @@ namespace Convoys
 					if (tempnode.HasAttribute("ModName")) LackingModelsMod = tempnode.GetAttribute("ModName");
 					if (tempnode.SelectSingleNode("Model") != null)
 					{
-						Model temp = (Model)tempnode.SelectSingleNode("Model").InnerText;
+						Model temp = tempnode.SelectSingleNode("Model").InnerText;
 						if (temp.IsVehicle) PossibleVehicles.Add(tempnode);
 					}
 
@@ -85,7 +85,7 @@ namespace Convoys
 					{
 						if (tempnode.SelectSingleNode("Model") != null)
 						{
-							Model temp = (Model)tempnode.SelectSingleNode("Model").InnerText;
+							Model temp = tempnode.SelectSingleNode("Model").InnerText;
 							if (temp.IsVehicle) PossibleVehicles.Add(tempnode);
 						}
 
@@ -98,7 +98,7 @@ namespace Convoys
 
 					if (VehicleModelElement.SelectSingleNode("Model") != null)
 					{
-						VehicleModel = (Model)VehicleModelElement.SelectSingleNode("Model").InnerText;
+						VehicleModel = VehicleModelElement.SelectSingleNode("Model").InnerText;
 					}
 					VehicleNode = VehicleModelElement;
 					// From here on, the colour, livery, blip and icon attributes are read from the
@@ -140,7 +140,7 @@ namespace Convoys
 			{
 				// The ped model always comes from the first Ped element. The randomly chosen
 				// element below only supplies Number.
-				PedModel = (Model)n.SelectSingleNode("Ped").InnerText;
+				PedModel = n.SelectSingleNode("Ped").InnerText;
 				List<XmlElement> PossiblePeds = new List<XmlElement>();
 
 				foreach (XmlElement tempnode in n.SelectNodes("Ped"))
