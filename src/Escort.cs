@@ -203,9 +203,9 @@ namespace Convoys
 				p.RelationshipGroup = ConvoyEscorted.RLGroup;
 
 				p.AlwaysKeepTask = true;
-				foreach (XmlElement Weapons in n.SelectNodes("Weapon"))
+				foreach (XmlElement WeaponNode in n.SelectNodes("Weapon"))
 				{
-					p.Weapons.Give((WeaponHash)Game.GenerateHash(Weapons.InnerText), -1, true, true);
+					p.Weapons.Give((WeaponHash)Game.GenerateHash(WeaponNode.InnerText), -1, true, true);
 				}
 				Team.Add(p);
 				if (!DriveBy) Function.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, p, 2, false);
@@ -250,9 +250,9 @@ namespace Convoys
 			veh.CurrentBlip.IsShortRange = true;
 			if (VehicleNode != null)
 			{
-				foreach (XmlElement Mods in VehicleNode.SelectNodes("Mod"))
+				foreach (XmlElement ModNode in VehicleNode.SelectNodes("Mod"))
 				{
-					Function.Call(Hash.SET_VEHICLE_MOD, veh, int.Parse(Mods.GetAttribute("ID")), int.Parse(Mods.InnerText));
+					Function.Call(Hash.SET_VEHICLE_MOD, veh, int.Parse(ModNode.GetAttribute("ID")), int.Parse(ModNode.InnerText));
 				}
 				if (VehicleNode.HasAttribute("BulletProofTires") && VehicleNode.GetAttribute("BulletProofTires") == "true") veh.CanTiresBurst = false;
 			}
